@@ -623,7 +623,7 @@ namespace WCClientInstaller
                 it.Success = false;
                 return false;
             }
-            it.LastReason = InstallUtils.UnRegisterIconOverlay("EmptyOverlayIcon.GlOverlayIcon", "{FDE70026-D2A5-4BA6-8CEE-40C97D9F2D3E}", "{B5F6FBB5-0C94-45EF-B704-AD3E09CC4244}", "{0173AFF3-9DC1-4B84-8E39-0013035A6A6E}", InstallSettings.ProductOverLayIconName + " Overlay Empty", InstallSettings.InstallPath + "\\GlOverlayIconE.dll");
+            it.LastReason = InstallUtils.UnRegisterIconOverlay("EmptyOverlayIcon.GlOverlayIcon", "{FDE70026-D2A5-4BA6-8CEE-40C97D9F2D3E}", "{B5F6FBB5-0C94-45EF-B704-AD3E09CC4244}", "{0173AFF3-9DC1-4B84-8E39-0013035A6A6E}", InstallSettings.ProductOverLayIconName + " Icon Overlay Empty", InstallSettings.InstallPath + "\\GlOverlayIconE.dll");
             if (!String.IsNullOrEmpty(it.LastReason))
             {
                 it.Success = false;
