@@ -12,6 +12,13 @@ namespace WCClientInstaller.Tests
         private readonly string mDir = Path.Combine(Path.GetTempPath(), "wcitest-" + Guid.NewGuid().ToString("N"));
         private readonly string mProduct = "WCClientInstallerTest" + Guid.NewGuid().ToString("N");
 
+        public InstallSettingsTests()
+        {
+            Directory.CreateDirectory(mDir);
+            InstallSettings.DecodeAppExeName(Path.Combine(mDir, "WCClientInstaller.exe"));
+            InstallSettings.InstallTempRoot = mDir + "\\temp";
+        }
+
         public void Dispose()
         {
             InstallSettings.ProductName = mProduct;
@@ -23,15 +30,12 @@ namespace WCClientInstaller.Tests
         [Fact]
         public void ConfigureInstallAppliesConfigThenCommandLineThenInstalledLocation()
         {
-            Directory.CreateDirectory(mDir);
             File.WriteAllText(Path.Combine(mDir, "WCClientInstaller.exe.config"),
                 "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings>" +
                 "<add key=\"ProductName\" value=\"" + mProduct + "\" />" +
                 "<add key=\"dbtype\" value=\"1\" />" +
                 "<add key=\"Publisher\" value=\"From config\" />" +
                 "</appSettings></configuration>");
-            InstallSettings.DecodeAppExeName(Path.Combine(mDir, "WCClientInstaller.exe"));
-
             InstallSettings.ProductName = mProduct;
             InstallUtils.AddUninstallRegVaue("InstallLocation", "C:\\Program Files\\Installed");
             InstallSettings.ProductName = "Windows Client";
@@ -50,6 +54,22 @@ namespace WCClientInstaller.Tests
             Assert.False(InstallSettings.NewInstallation);
             Assert.Equal("C:\\Program Files\\Installed", InstallSettings.InstallPath);
             Assert.True(Directory.Exists(InstallSettings.InstallTempRoot));
+        }
+
+        [Fact]
+        public void ConfigureInstallWithoutInstalledProgramIsNewAndAGivenInstallPathWins()
+        {
+            InstallSettings.ProductName = mProduct;
+            InstallSettings.DBType = 0;
+            InstallSettings.ConfigureInstall(new List<SettingValue> { new SettingValue("DBType", "not a number") });
+            Assert.True(InstallSettings.NewInstallation);
+            Assert.EndsWith("\\" + mProduct, InstallSettings.InstallPath);
+            Assert.Equal(0, InstallSettings.DBType);
+
+            InstallUtils.AddUninstallRegVaue("InstallLocation", "C:\\Program Files\\Installed");
+            InstallSettings.ConfigureInstall(new List<SettingValue> { new SettingValue("installpath", "D:\\Chosen") });
+            Assert.False(InstallSettings.NewInstallation);
+            Assert.Equal("D:\\Chosen", InstallSettings.InstallPath);
         }
     }
 }
