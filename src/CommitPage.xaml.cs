@@ -538,6 +538,12 @@ namespace WCClientInstaller
                 it.Success = false;
                 return false;
             }
+            it.LastReason = InstallUtils.UnRegisterShellExtension("Directory\\Background", "ContextMenuHandlers", "Open with " + InstallSettings.ProductName, "{81695C6B-C2CA-492F-951D-5469840B2098}");
+            if (!String.IsNullOrEmpty(it.LastReason))
+            {
+                it.Success = false;
+                return false;
+            }
 
             SetStatusProgress(sender, "UnRegister Drag & Drop Handler", 17);
 
@@ -643,7 +649,12 @@ namespace WCClientInstaller
         {
             it.Done = true;
 
-            it.LastReason = InstallUtils.CopyFile(System.Reflection.Assembly.GetExecutingAssembly().Location, InstallSettings.InstallPath + "\\WCClientInstaller.exe", sender);
+            string exePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+            it.LastReason = InstallUtils.CopyFile(exePath, InstallSettings.InstallPath + "\\WCClientInstaller.exe", sender);
+            if (String.IsNullOrEmpty(it.LastReason) && File.Exists(Path.GetDirectoryName(exePath) + "\\WCClientInstaller.exe.config"))
+            {
+                it.LastReason = InstallUtils.CopyFile(Path.GetDirectoryName(exePath) + "\\WCClientInstaller.exe.config", InstallSettings.InstallPath + "\\WCClientInstaller.exe.config", sender);
+            }
             if (String.IsNullOrEmpty(it.LastReason))
             {
                 it.Success = true;
