@@ -649,11 +649,12 @@ namespace WCClientInstaller
         {
             it.Done = true;
 
-            string exePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            it.LastReason = InstallUtils.CopyFile(exePath, InstallSettings.InstallPath + "\\WCClientInstaller.exe", sender);
-            if (String.IsNullOrEmpty(it.LastReason) && File.Exists(Path.GetDirectoryName(exePath) + "\\WCClientInstaller.exe.config"))
+            it.LastReason = InstallUtils.CopyFile(System.Reflection.Assembly.GetExecutingAssembly().Location, InstallSettings.InstallPath + "\\WCClientInstaller.exe", sender);
+            // the package's settings, which buildpackage wrote beside the exe
+            string configPath = App.AssemblyDirectory + "\\WCClientInstaller.exe.config";
+            if (String.IsNullOrEmpty(it.LastReason) && File.Exists(configPath))
             {
-                it.LastReason = InstallUtils.CopyFile(Path.GetDirectoryName(exePath) + "\\WCClientInstaller.exe.config", InstallSettings.InstallPath + "\\WCClientInstaller.exe.config", sender);
+                it.LastReason = InstallUtils.CopyFile(configPath, InstallSettings.InstallPath + "\\WCClientInstaller.exe.config", sender);
             }
             if (String.IsNullOrEmpty(it.LastReason))
             {
