@@ -76,8 +76,7 @@ namespace WCClientInstaller
 
         void OnTaskFailed(object sender, int index, InstallTask it)
         {
-            mStatusText = "@failed:"+ it.LastReason;
-            (sender as BackgroundWorker).ReportProgress(101);
+            (sender as BackgroundWorker).ReportProgress(101, "@failed:" + it.LastReason);
         }
 
 
@@ -171,6 +170,10 @@ namespace WCClientInstaller
             }
             catch (Exception e)
             {
+                it.Done = true;
+                it.Success = false;
+                it.LastReason = e.Message;
+                return false;
             }
 
             return true;
@@ -178,19 +181,19 @@ namespace WCClientInstaller
 
         void OnTaskCompleted(object sender)
         {
-            mStatusText = "@success";
-            (sender as BackgroundWorker).ReportProgress(101);
+            (sender as BackgroundWorker).ReportProgress(101, "@success");
         }
         void worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            if (mStatusText == "@success")
+            string strFinalStatus = e.ProgressPercentage == 101 ? e.UserState.ToString() : "";
+            if (strFinalStatus == "@success")
             {
                 mMain.OnInstallCompleted();
             }
-            else if (mStatusText.StartsWith("@failed:"))
+            else if (strFinalStatus.StartsWith("@failed:"))
             {
                 ProGrid.Visibility = Visibility.Hidden;
-                ErrorReason.Text = mStatusText.Substring(8);
+                ErrorReason.Text = strFinalStatus.Substring(8);
                 ErrorReason.Visibility = Visibility.Visible;
                 SubStatus.Visibility = Visibility.Hidden;
 
@@ -803,16 +806,18 @@ namespace WCClientInstaller
             try
             {
                 Trace.WriteLine("[wcinstaller][EnableProjectedFileSystem]");
-                PowerShell.Create();
-                Runspace runspace = RunspaceFactory.CreateRunspace();
-                runspace.Open();
-                Pipeline pipeline = runspace.CreatePipeline();
-                Command command = new Command("Enable-WindowsOptionalFeature");
-                command.Parameters.Add("-Online");
-                command.Parameters.Add("-FeatureName", "Client-ProjFS");
-                command.Parameters.Add("-NoRestart");
-                pipeline.Commands.Add(command);
-                pipeline.Invoke();
+                using (PowerShell.Create())
+                using (Runspace runspace = RunspaceFactory.CreateRunspace())
+                {
+                    runspace.Open();
+                    Pipeline pipeline = runspace.CreatePipeline();
+                    Command command = new Command("Enable-WindowsOptionalFeature");
+                    command.Parameters.Add("-Online");
+                    command.Parameters.Add("-FeatureName", "Client-ProjFS");
+                    command.Parameters.Add("-NoRestart");
+                    pipeline.Commands.Add(command);
+                    pipeline.Invoke();
+                }
                 return null;
             }
             catch (Exception e)
@@ -1277,12 +1282,15 @@ namespace WCClientInstaller
 
         private bool InitializePostgreSQL(object sender, InstallTask it)
         {
-            string strCmdText = String.Format("--username={0} --auth=trust -E utf8  -D \"{1}\"", InstallSettings.DBUserName, InstallSettings.PostgreInstallDataPath);
+            string strPwFile = Path.GetTempFileName();
+            File.WriteAllText(strPwFile, InstallSettings.DBPassword);
+            string strCmdText = String.Format("--username={0} --auth=scram-sha-256 --pwfile=\"{2}\" -E utf8  -D \"{1}\"", InstallSettings.DBUserName, InstallSettings.PostgreInstallDataPath, strPwFile);
 
             StringBuilder sbCmdOut = new StringBuilder();
             Process process = InstallUtils.RunCmdWithOutput(InstallSettings.PostgreInstallBinPath + "\\initdb.exe", strCmdText, sbCmdOut);
             if (process == null)
             {
+                File.Delete(strPwFile);
                 it.Done = true;
                 it.Success = false;
                 it.LastReason = "failed to invoke command: install postgres";
@@ -1310,6 +1318,7 @@ namespace WCClientInstaller
             }
 
             process.CancelOutputRead();
+            File.Delete(strPwFile);
 
             it.Done = true;
             it.Success = true;
@@ -1383,13 +1392,13 @@ namespace WCClientInstaller
 
         private bool ConfigPostgreSQLInstance(object sender, InstallTask it)
         {
-            string strCmdText = String.Format("Host=localhost;Port={0};Username={1};", InstallSettings.DBPort, InstallSettings.DBUserName);
+            string strCmdText = String.Format("Host=localhost;Port={0};Username={1};Database=postgres;", InstallSettings.DBPort, InstallSettings.DBUserName);
 
             string strCommandText2 = String.Format("ALTER USER \"{0}\" WITH PASSWORD '{1}'", (InstallSettings.DBUserName ?? "").Replace("\"", "\"\""), (InstallSettings.DBPassword ?? "").Replace("'", "''"));
 
             try
             {
-                NpgsqlConnection conn = new NpgsqlConnection(strCmdText);
+                NpgsqlConnection conn = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(strCmdText) { Password = InstallSettings.DBPassword }.ConnectionString);
                 conn.Open();
 
                 using (NpgsqlCommand command = new NpgsqlCommand(strCommandText2))
@@ -1694,7 +1703,7 @@ namespace WCClientInstaller
             catch (Exception e)
             {
                 it.Done = true;
-                it.Success = true;
+                it.Success = false;
                 it.LastReason = e.Message;
             }
 
